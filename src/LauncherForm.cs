@@ -762,8 +762,8 @@ namespace LorviLix.Launcher
                     s => s.Width.ToString(CultureInfo.InvariantCulture) == width
                       && s.Height.ToString(CultureInfo.InvariantCulture) == height);
                 // A resolution not in the fixed list is appended so the player's own setting is
-                // kept and shown instead of being replaced. Each reload can append it again.
-                if (index < 0)
+                // kept and shown instead of being replaced; a reload finds the appended entry again.
+                if (index < 0 && (index = _options.Resolution.Items.IndexOf(width + " x " + height)) < 0)
                 {
                     _options.Resolution.Items.Add(width + " x " + height);
                     index = _options.Resolution.Items.Count - 1;

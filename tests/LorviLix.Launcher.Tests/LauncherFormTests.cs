@@ -149,6 +149,8 @@ namespace LorviLix.Launcher.Tests
                 Stepper resolution = Helpers.Property<Stepper>(options, "Resolution");
                 Assert.False(windowed.Checked);
                 Assert.Equal("1440 x 900", resolution.SelectedItem);
+                Helpers.Call(form, "LoadGameOptions");
+                Assert.Equal(7, resolution.Items.Count);
 
                 Helpers.ShowAndSettle(form);
                 Helpers.Click(Field<FlatButton>(form, "_openOptions"));
