@@ -45,7 +45,6 @@ namespace LorviLix.Launcher
                 .Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             RemoteVersion = lines.Length > 0 ? lines[0].Trim() : string.Empty;
             string[][] files = lines.Skip(1).Select(l => l.Split('\t')).Where(f => f.Length == 3).ToArray();
-            string launcher = Path.GetFileName(Assembly.GetExecutingAssembly().Location);
 
             List<string[]> needed = new List<string[]>();
             for (int i = 0; i < files.Length; i++)
@@ -54,8 +53,7 @@ namespace LorviLix.Launcher
                 progress.Report(new UpdateProgress("Comprobando archivos...", i, files.Length, 0, 0));
                 // The launcher is always compared by content: builds of two versions are often of
                 // the same size.
-                bool isLauncher = string.Equals(files[i][0], launcher, StringComparison.OrdinalIgnoreCase);
-                if (NeedsDownload(LocalPath(files[i][0]), long.Parse(files[i][1], CultureInfo.InvariantCulture), files[i][2], fullCheck || isLauncher))
+                if (NeedsDownload(LocalPath(files[i][0]), long.Parse(files[i][1], CultureInfo.InvariantCulture), files[i][2], fullCheck || IsLauncher(files[i][0])))
                 {
                     needed.Add(files[i]);
                 }
@@ -68,7 +66,7 @@ namespace LorviLix.Launcher
                 string path = needed[i][0];
                 // The running launcher cannot be written over: a new one goes beside it, and the
                 // form swaps it in and restarts.
-                bool isLauncher = string.Equals(path, launcher, StringComparison.OrdinalIgnoreCase);
+                bool isLauncher = IsLauncher(path);
                 string target = LocalPath(path) + (isLauncher ? ".new" : string.Empty);
                 string status = "Descargando " + path;
                 int doneFiles = i;
@@ -81,6 +79,12 @@ namespace LorviLix.Launcher
                 }
             }
             return needed.Count;
+        }
+
+        // Whether the listed path is the running launcher's own file.
+        private static bool IsLauncher(string path)
+        {
+            return string.Equals(path, Path.GetFileName(Assembly.GetExecutingAssembly().Location), StringComparison.OrdinalIgnoreCase);
         }
 
         private string LocalPath(string path)
