@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -16,6 +18,50 @@ namespace LorviLix.Launcher.Tests
 {
     internal static class Helpers
     {
+        // Mono's WindowsFormsSynchronizationContext posts every await to one control, made on the
+        // first thread that made a control, so the tests make and pump all theirs on one thread.
+        private static readonly BlockingCollection<Action> UiWork = StartUiThread();
+
+        private static BlockingCollection<Action> StartUiThread()
+        {
+            BlockingCollection<Action> work = new BlockingCollection<Action>();
+            Thread thread = new Thread(() =>
+            {
+                foreach (Action action in work.GetConsumingEnumerable())
+                {
+                    action();
+                }
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return work;
+        }
+
+        public static void OnUiThread(Action body)
+        {
+            ExceptionDispatchInfo error = null;
+            using (ManualResetEventSlim done = new ManualResetEventSlim())
+            {
+                UiWork.Add(() =>
+                {
+                    try
+                    {
+                        body();
+                    }
+                    catch (Exception ex)
+                    {
+                        error = ExceptionDispatchInfo.Capture(ex);
+                    }
+                    finally
+                    {
+                        done.Set();
+                    }
+                });
+                done.Wait();
+            }
+            error?.Throw();
+        }
+
         public static string NewFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "lorvilix-" + Guid.NewGuid().ToString("N"));
@@ -88,14 +134,18 @@ namespace LorviLix.Launcher.Tests
             Call(control, "OnClick", EventArgs.Empty);
         }
 
-        // Pumps the form's messages, so that its awaits go on, until the condition holds.
-        public static void WaitFor(Func<bool> condition)
+        // Pumps the form's messages, so that its awaits go on, until the condition holds; off the
+        // UI thread it only waits.
+        public static void WaitFor(Func<bool> condition, bool pump = true)
         {
             Stopwatch watch = Stopwatch.StartNew();
             while (!condition())
             {
                 Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), "timed out");
-                Application.DoEvents();
+                if (pump)
+                {
+                    Application.DoEvents();
+                }
                 Thread.Sleep(10);
             }
         }
@@ -141,7 +191,7 @@ namespace LorviLix.Launcher.Tests
                 {
                     return false;
                 }
-            });
+            }, false);
         }
 
         public string Folder { get; }
