@@ -143,11 +143,9 @@ namespace LorviLix.Launcher
             }
             try
             {
-                // FromFile keeps the file locked; copy into memory instead
-                using (MemoryStream ms = new MemoryStream(File.ReadAllBytes(path)))
-                {
-                    return Image.FromStream(ms);
-                }
+                // FromFile keeps the file locked; copy into memory instead. GDI+ reads the image
+                // from its stream for as long as the image lives, so the stream is left open.
+                return Image.FromStream(new MemoryStream(File.ReadAllBytes(path)));
             }
             catch (ArgumentException)
             {
@@ -165,10 +163,9 @@ namespace LorviLix.Launcher
                 return null;
             }
 
-            using (Stream stream = assembly.GetManifestResourceStream(resource))
-            {
-                return stream == null ? null : Image.FromStream(stream);
-            }
+            // Left open: GDI+ reads the image from its stream for as long as the image lives
+            Stream stream = assembly.GetManifestResourceStream(resource);
+            return stream == null ? null : Image.FromStream(stream);
         }
 
         // Layout is authored in 1100x640 "units" and scaled by S()
@@ -683,8 +680,7 @@ namespace LorviLix.Launcher
                     File.Delete(old);
                 }
                 // Order matters: the running file is moved aside before the new one takes its
-                // name; if the second move fails the launcher is left without its .exe under the
-                // original name.
+                // name; if the second move fails the running file is moved back.
                 File.Move(current, old);
                 File.Move(_updater.PendingLauncherPath, current);
                 Process.Start(new ProcessStartInfo(current)
@@ -699,6 +695,10 @@ namespace LorviLix.Launcher
             catch (Exception ex)
             {
                 Log(ex.ToString());
+                if (!File.Exists(current) && File.Exists(old))
+                {
+                    File.Move(old, current);
+                }
                 SetStatus("No se pudo actualizar el launcher. Vuelve a abrirlo.", string.Empty);
             }
         }

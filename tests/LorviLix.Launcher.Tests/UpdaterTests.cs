@@ -46,6 +46,33 @@ namespace LorviLix.Launcher.Tests
         }
 
         [Fact]
+        public void SelfUpdate_PutsTheRunningLauncherBackWhenTheNewOneCannotTakeItsPlace()
+        {
+            Helpers.OnUiThread(() =>
+            {
+                string running = typeof(LauncherForm).Assembly.Location;
+                using (LauncherForm form = Helpers.NewForm())
+                {
+                    // The downloaded launcher is gone by the time of the swap.
+                    typeof(Updater).GetProperty("PendingLauncherPath").SetValue(Helpers.Field<Updater>(form, "_updater"), running + ".new");
+                    try
+                    {
+                        Helpers.Call(form, "RestartWithNewLauncher");
+                        Assert.True(File.Exists(running));
+                        Assert.Equal("No se pudo actualizar el launcher. Vuelve a abrirlo.", Helpers.Field<string>(form, "_status"));
+                    }
+                    finally
+                    {
+                        if (!File.Exists(running))
+                        {
+                            File.Move(running + ".old", running);
+                        }
+                    }
+                }
+            });
+        }
+
+        [Fact]
         public async Task CancelledDownload_LeavesTheOldFileAsItWas()
         {
             using (StandIns servers = new StandIns())
