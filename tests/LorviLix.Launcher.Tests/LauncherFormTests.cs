@@ -126,7 +126,7 @@ namespace LorviLix.Launcher.Tests
                 string log = Path.Combine(ClientFolder(form), "cliente.log");
                 Helpers.Click(Field<FlatButton>(form, "_play"));
                 Assert.True(form.IsDisposed);
-                Helpers.WaitFor(() => File.Exists(log));
+                Helpers.WaitFor(() => File.Exists(log) && File.ReadAllText(log).EndsWith("\n"));
                 Assert.Equal(ClientFolder(form) + " connect /u127.0.0.1 /p" + _servers.GamePort, File.ReadAllText(log).Trim());
             });
         }
