@@ -520,7 +520,7 @@ namespace LorviLix.Launcher
                 string news = await _updater.DownloadTextAsync("noticias.txt", _cancel.Token);
                 _news.News = news.Trim().Length > 0 ? news.Trim() : "Sin noticias por ahora.";
             }
-            catch (System.Exception)
+            catch (Exception)
             {
                 _news.News = "No se pudieron cargar las noticias.";
             }
@@ -859,7 +859,7 @@ namespace LorviLix.Launcher
             /// Fonts come from the form's factory so the panel uses the same scale; its previous
             /// fonts are disposed before replacing them.
             /// </summary>
-            public void ApplyScale(float scale, System.Func<float, FontStyle, string, Font> px)
+            public void ApplyScale(float scale, Func<float, FontStyle, string, Font> px)
             {
                 _s = scale;
                 _caps?.Dispose();
