@@ -280,7 +280,7 @@ namespace LorviLix.Launcher
             _status = status;
             _detail = detail;
             // Only the bottom bar area is repainted for status changes.
-            Invalidate(R(0, 516, 820, 124));
+            Invalidate(R(0, BarTop, 820, BaseHeight - BarTop));
         }
 
         protected override async void OnShown(EventArgs e)
