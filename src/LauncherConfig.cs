@@ -61,11 +61,11 @@ namespace LorviLix.Launcher
             }
 
             string port;
-            int port_value;
+            int portValue;
             // Only ports 1 to 65535 are taken; "0", "70000" or non-numeric text keep the default.
-            if (values.TryGetValue("ServerPort", out port) && int.TryParse(port, out port_value) && port_value > 0 && port_value < 65536)
+            if (values.TryGetValue("ServerPort", out port) && int.TryParse(port, out portValue) && portValue > 0 && portValue < 65536)
             {
-                config.ServerPort = port_value;
+                config.ServerPort = portValue;
             }
 
             string exe;
